@@ -1,0 +1,21 @@
+using BepInEx;
+using Belvodex.Hot;
+using HarmonyLib;
+
+namespace Belvodex;
+
+[BepInPlugin(Id, "Portal Name Boards", Number)]
+public class PortalNameBoardsPlugin : BaseUnityPlugin
+{
+    public const string Id = "ralbevik.portalnameboards";
+    public const string Number = "0.1.2";
+
+    void Awake()
+    {
+        var host = new HotHost(Logger, new Harmony(Id), Number);
+        // A machine with no graphics device draws nothing, so no patch is made there.
+        if (host.IsDedicatedServer) return;
+
+        Portals.Load(host);
+    }
+}
