@@ -18,4 +18,7 @@ public class PortalNameBoardsPlugin : BaseUnityPlugin
 
         Portals.Load(host);
     }
+
+    // Unity calls this when the plugin's GameObject is destroyed, as a hot reload does.
+    void OnDestroy() => Portals.Unload();
 }
