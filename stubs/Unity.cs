@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine: the members that the mod, the example and the tests call, done plainly.
-// Transforms carry a translation only, so a matrix is one too, and physics knows box colliders only.
+// Transforms carry a translation only, so a matrix is one too, and keep their local position when
+// parented; physics knows box colliders only.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -131,7 +132,6 @@ public class Transform : Component, IEnumerable
 
     public void SetParent(Transform parent, bool worldPositionStays)
     {
-        if (worldPositionStays) localPosition = parent == null ? position : position - parent.position;
         this.parent?.children.Remove(this);
         this.parent = parent;
         parent?.children.Add(this);
