@@ -64,8 +64,9 @@ public static class Portals
                     var stale = new List<TeleportWorld>();
                     foreach (var (world, kept) in entries)
                         if (world == null || kept.board == null) stale.Add(world);
+                    // Each text's glow is a material of its own, which is not destroyed with the board.
                     foreach (var world in stale)
-                        entries.Remove(world);
+                        if (entries.Remove(world, out var old) && old.glow != null) Object.Destroy(old.glow);
                 }
 
                 entry = Make(__instance);

@@ -98,10 +98,12 @@ public class PortalsTests : IDisposable
         home.SetText("Home");
         gone.UpdatePortal();
         home.UpdatePortal();
+        var glows = new[] { Text(gone).fontMaterial, Text(home).fontMaterial };
         Object.Destroy(gone.gameObject);
         Object.Destroy(Board(home).gameObject);
         home.UpdatePortal();
         Assert.Equal("Home", Text(home).text);
+        Assert.All(glows, glow => Assert.True(glow == null));
         Assert.Single((IDictionary)typeof(Portals).GetField("entries", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
     }
 
