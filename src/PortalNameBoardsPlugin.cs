@@ -4,15 +4,15 @@ using HarmonyLib;
 
 namespace Belvodex;
 
-[BepInPlugin(Id, "Portal Name Boards", Number)]
+[BepInPlugin(Id, "Portal Name Boards", Version)]
 public class PortalNameBoardsPlugin : BaseUnityPlugin
 {
     public const string Id = "ralbevik.portalnameboards";
-    public const string Number = "0.1.2";
+    public const string Version = "0.1.2";
 
     void Awake()
     {
-        var host = new HotHost(Logger, new Harmony(Id), Number);
+        var host = new HotHost(Logger, new Harmony(Id), Version);
         // A machine with no graphics device draws nothing, so no patch is made there.
         if (host.IsDedicatedServer) return;
 

@@ -143,49 +143,49 @@ public static class Portals
     // the rendered ones measured together as the plank, and the child that holds its text.
     static Model Fit()
     {
-        var scenePreview = new Model();
+        var found = new Model();
         var prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(SignPrefab) : null;
         var sign = prefab != null ? prefab.GetComponent<Sign>() : null;
         if (sign == null || sign.m_textWidget == null)
         {
             host.Log.LogWarning("portals: the game has no sign with a text, portals get no board");
-            return scenePreview;
+            return found;
         }
 
         var root = prefab.transform;
         var text = sign.m_textWidget.transform;
         while (text.parent != root) text = text.parent;
-        scenePreview.text = text.gameObject;
+        found.text = text.gameObject;
 
         var names = new List<string>();
         var first = false;
         foreach (Transform part in root)
         {
             if (part.name.StartsWith("_snappoint")) continue;
-            scenePreview.parts.Add(part.gameObject);
+            found.parts.Add(part.gameObject);
             names.Add(part.name);
             foreach (var filter in part.GetComponentsInChildren<MeshFilter>(false))
             {
                 if (filter.sharedMesh == null || filter.GetComponent<MeshRenderer>() == null)
                     continue;
                 var box = Box(root, filter);
-                if (!first) { scenePreview.plank = box; first = true; } else scenePreview.plank.Encapsulate(box);
+                if (!first) { found.plank = box; first = true; } else found.plank.Encapsulate(box);
             }
         }
         // With no mesh the plank defaults to a one-metre cube around the origin, so the board
         // still has a size.
-        if (!first) scenePreview.plank = new Bounds(Vector3.zero, Vector3.one);
+        if (!first) found.plank = new Bounds(Vector3.zero, Vector3.one);
 
-        host.Log.LogInfo($"portals: the board is a {SignPrefab} of {scenePreview.plank.size.x:0.00} by {scenePreview.plank.size.y:0.00} by {scenePreview.plank.size.z:0.00} m, parts {string.Join(", ", names)}");
-        return scenePreview;
+        host.Log.LogInfo($"portals: the board is a {SignPrefab} of {found.plank.size.x:0.00} by {found.plank.size.y:0.00} by {found.plank.size.z:0.00} m, parts {string.Join(", ", names)}");
+        return found;
     }
 
     // The height of the portal's model, measured on its prefab when the game has one, else
     // on the portal itself.
     static float Top(TeleportWorld portal, string prefab)
     {
-        var scenePreview = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(prefab) : null;
-        var root = scenePreview != null ? scenePreview.transform : portal.transform;
+        var original = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(prefab) : null;
+        var root = original != null ? original.transform : portal.transform;
         var first = false;
         var top = 0f;
         foreach (var filter in root.GetComponentsInChildren<MeshFilter>(true))
