@@ -39,7 +39,7 @@ public static class Portals
         {
             if (entry.board != null) Object.Destroy(entry.board);
             if (entry.glow != null) Object.Destroy(entry.glow);
-        };
+        }
         entries.Clear();
         tops.Clear();
         model = null;
@@ -96,9 +96,8 @@ public static class Portals
         // first parenthesis is the key for the prefab and for the cached height.
         var prefab = portal.gameObject.name.Split('(')[0].Trim();
         // The height is measured once for each kind of portal and kept for all later ones.
-        if (!tops.TryGetValue(prefab, out var top)) { top = Top(portal, prefab); tops[prefab] = top; };
-        var layer = portal.gameObject.layer;
-        var board = new GameObject(Board) { layer = layer };
+        if (!tops.TryGetValue(prefab, out var top)) { top = Top(portal, prefab); tops[prefab] = top; }
+        var board = new GameObject(Board) { layer = portal.gameObject.layer };
         board.transform.SetParent(portal.transform, false);
         var rest = Rest(portal, top);
         // The board's local origin is lifted by the plank's lowest point, so the bottom of the
@@ -109,7 +108,6 @@ public static class Portals
         // Copied colliders are removed, so the board neither blocks players nor is hit by the rays
         // of later boards.
         foreach (var collider in board.GetComponentsInChildren<Collider>(true)) Object.Destroy(collider);
-
 
         var text = board.GetComponentInChildren<TextMeshProUGUI>(true);
         var glow = Glow(text);
